@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using MotorMonitor.Model;
 
 namespace ZensaVia
 {
@@ -159,7 +160,7 @@ namespace ZensaVia
                 // The reopen-and-retry path runs only when closeOnFailure is true; both callers in
                 // Connect pass false, so there the probe is tried once per channel.
                 if (probe.Status != CommStatus.Success
-                    && probe.Status != CommStatus.DeviceException
+                    && probe.Status != CommStatus.ModbusException
                     && closeOnFailure)
                 {
                     _serialPortManager.CloseChannel(config.PortName);
@@ -171,7 +172,7 @@ namespace ZensaVia
 
                 // An exception-code reply still counts as contact: the drive answered at this
                 // station and baud, it just refused the register.
-                if (probe.Status != CommStatus.Success && probe.Status != CommStatus.DeviceException)
+                if (probe.Status != CommStatus.Success && probe.Status != CommStatus.ModbusException)
                 {
                     error = probe.ErrorMessage;
                     return null;
@@ -312,7 +313,7 @@ namespace ZensaVia
                 {
                     var probeClient = new ModbusRtuClient(channel, (byte)startStation);
                     ModbusResponse r = probeClient.ReadHoldingRegisters(ProbeRegister, 1);
-                    if (r.Status != CommStatus.Success && r.Status != CommStatus.DeviceException)
+                    if (r.Status != CommStatus.Success && r.Status != CommStatus.ModbusException)
                     {
                         // 此波特率下无应答
                         channel.Dispose();
@@ -378,15 +379,15 @@ namespace ZensaVia
                     switch (r.Status)
                     {
                         case CommStatus.Success: stateText = "有应答（读到设备数据）"; break;
-                        case CommStatus.DeviceException: stateText = "设备在线（返回异常码）"; break;
-                        case CommStatus.NoResponse: stateText = "无应答"; break;
-                        case CommStatus.ChecksumError: stateText = "应答校验失败"; break;
+                        case CommStatus.ModbusException: stateText = "设备在线（返回异常码）"; break;
+                        case CommStatus.Timeout: stateText = "无应答"; break;
+                        case CommStatus.CrcError: stateText = "应答校验失败"; break;
                         case CommStatus.PortError: stateText = "端口错误"; break;
                         default: stateText = "通信异常"; break;
                     }
                     onAction?.Invoke($"{serialConfig.PortName}：站号 {station}/{endStation} {stateText}…");
 
-                    if (r.Status == CommStatus.Success || r.Status == CommStatus.DeviceException)
+                    if (r.Status == CommStatus.Success || r.Status == CommStatus.ModbusException)
                     {
                         ushort? code = null;
                         string name = null;
@@ -434,7 +435,7 @@ namespace ZensaVia
 
         public CommStatus ReadStatus(DeviceContext device,int Address)
         {
-            return Execute(device, RequestPriority.StatusPolling, client => client.ReadHoldingRegisters((ushort)Address, (ushort)1)).Status;
+            return Execute(device, RequestPriority.Low, client => client.ReadHoldingRegisters((ushort)Address, (ushort)1)).Status;
         }
 
 

@@ -152,7 +152,7 @@ namespace ZensaVia
             {
                 case "UINT16":
                 case "USHORT":
-                    dateType = ConditionDateType.UInt16;
+                    dateType = ConditionDateType.Uint16;
                     return true;
                 case "INT16":
                 case "SHORT":
@@ -160,7 +160,7 @@ namespace ZensaVia
                     return true;
                 case "UINT32":
                 case "UINT":
-                    dateType = ConditionDateType.UInt32;
+                    dateType = ConditionDateType.Uint32;
                     return true;
                 case "INT32":
                 case "INT":
@@ -173,7 +173,7 @@ namespace ZensaVia
 
         private static bool TryPareseCompareType(string text, out ConditionCompare compareType)
         {
-            compareType = ConditionCompare.Eq;
+            compareType = ConditionCompare.Equal;
             if (string.IsNullOrWhiteSpace(text))
                 return false;
 
@@ -182,27 +182,27 @@ namespace ZensaVia
                 case "EQ":
                 case "=":
                 case "==":
-                    compareType = ConditionCompare.Eq;
+                    compareType = ConditionCompare.Equal;
                     return true;
                 case "NE":
                 case "!=":
-                    compareType = ConditionCompare.Ne;
+                    compareType = ConditionCompare.NotEqual;
                     return true;
                 case "GT":
                 case ">":
-                    compareType = ConditionCompare.Gt;
+                    compareType = ConditionCompare.GreaterThan;
                     return true;
                 case "LT":
                 case "<":
-                    compareType = ConditionCompare.Lt;
+                    compareType = ConditionCompare.LessThan;
                     return true;
                 case "GE":
                 case ">=":
-                    compareType = ConditionCompare.Ge;
+                    compareType = ConditionCompare.GreaterThanOrEqual;
                     return true;
                 case "LE":
                 case "<=":
-                    compareType = ConditionCompare.Le;
+                    compareType = ConditionCompare.LessThanOrEqual;
                     return true;
                 default:
                     return false;
@@ -361,7 +361,7 @@ namespace ZensaVia
 
         private static ushort GetRegisterCount(ConditionDateType dateType)
         {
-            return dateType == ConditionDateType.UInt32 || dateType == ConditionDateType.Int32
+            return dateType == ConditionDateType.Uint32 || dateType == ConditionDateType.Int32
                 ? (ushort)2
                 : (ushort)1;
         }
@@ -374,7 +374,7 @@ namespace ZensaVia
                     // The cast reinterprets the raw 16 bits as signed, so 0xFFFF reads as -1, not
                     // 65535.
                     return (short)data[0];
-                case ConditionDateType.UInt32:
+                case ConditionDateType.Uint32:
                     // Low word first: data[0] holds bits 0-15 and data[1] bits 16-31. Registers
                     // [0x0001, 0x0002] give 0x00020001 = 131073.
                     return ((long)data[1] << 16) | data[0];
@@ -397,12 +397,12 @@ namespace ZensaVia
         {
             switch (compareType)
             {
-                case ConditionCompare.Eq: return actual == expected;
-                case ConditionCompare.Ne: return actual != expected;
-                case ConditionCompare.Gt: return actual > expected;
-                case ConditionCompare.Ge: return actual >= expected;
-                case ConditionCompare.Lt: return actual < expected;
-                case ConditionCompare.Le: return actual <= expected;
+                case ConditionCompare.Equal: return actual == expected;
+                case ConditionCompare.NotEqual: return actual != expected;
+                case ConditionCompare.GreaterThan: return actual > expected;
+                case ConditionCompare.GreaterThanOrEqual: return actual >= expected;
+                case ConditionCompare.LessThan: return actual < expected;
+                case ConditionCompare.LessThanOrEqual: return actual <= expected;
                 default: return false;
             }
         }

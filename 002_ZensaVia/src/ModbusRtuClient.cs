@@ -215,7 +215,7 @@ namespace ZensaVia
             {
                 // The device's exception code is also copied into ExceptionCode so callers can
                 // branch on it without parsing the message.
-                ModbusResponse result = Fail(CommStatus.Exception, "Modbus异常响应: 0x" + ex.Code.ToString("X2") + "。");
+                ModbusResponse result = Fail(CommStatus.ModbusException, "Modbus异常响应: 0x" + ex.Code.ToString("X2") + "。");
                 result.ExceptionCode = ex.Code;
                 return result;
             }
@@ -234,7 +234,7 @@ namespace ZensaVia
             }
             catch (Exception ex)
             {
-                return Fail(CommStatus.CommError, ex.Message);
+                return Fail(CommStatus.PortError, ex.Message);
             }
         }
 

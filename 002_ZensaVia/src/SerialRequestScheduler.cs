@@ -150,7 +150,7 @@ namespace ZensaVia
 
         private static ModbusResponse Disposed()
         {
-            return new ModbusResponse { Status = CommStatus.CommError, ErrorMessage = "串口调度器已关闭。" };
+            return new ModbusResponse { Status = CommStatus.PortError, ErrorMessage = "串口调度器已关闭。" };
         }
 
         private interface IWorkItem
@@ -181,7 +181,7 @@ namespace ZensaVia
                 {
                     Result = new ModbusResponse
                     {
-                        Status = CommStatus.CommError,
+                        Status = CommStatus.PortError,
                         ErrorMessage = ex.Message
                     };
                 }
