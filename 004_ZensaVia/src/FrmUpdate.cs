@@ -431,6 +431,23 @@ namespace ZensaVia
             }
         }
 
+        /// <summary>
+        /// Mono 对非本进程启动的进程调用 WaitForExit 会立即返回 false，这里按 HasExited 轮询等待。
+        /// </summary>
+        private static bool WaitForProcessExit(Process process, int timeoutMs)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!process.HasExited)
+            {
+                if (watch.ElapsedMilliseconds >= timeoutMs)
+                {
+                    return false;
+                }
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
         private bool CloseMainProcess(out string error)
         {
             error = null;
@@ -462,7 +479,7 @@ namespace ZensaVia
                     requested = false;
                 }
 
-                if (requested && mainProcess.WaitForExit(MainProcessCloseTimeoutMs))
+                if (requested && WaitForProcessExit(mainProcess, MainProcessCloseTimeoutMs))
                 {
                     return true;
                 }
@@ -478,7 +495,7 @@ namespace ZensaVia
                     return true;
                 }
 
-                if (!mainProcess.WaitForExit(MainProcessCloseTimeoutMs))
+                if (!WaitForProcessExit(mainProcess, MainProcessCloseTimeoutMs))
                 {
                     error = "主程序已请求强制关闭，但仍未退出";
                     return false;
