@@ -13,7 +13,8 @@ register n//16), 0x06 write one register (echo), 0x10 write several, 0x05 write 
 0x7F one scope segment: 7 header bytes (station, 0x7F, 0, segment, 0, 128, 0), 128 data bytes
 taken from registers 0x8000 + 64 * segment onwards, high byte first, and a 16-bit additive
 checksum of the 135 bytes before it, low byte first. Other functions get an exception reply
-with code 01, a range past the end of the bank one with code 02. A frame with a bad CRC or for another station gets no reply.
+with code 01, a range past the end of the bank one with code 02. A frame with a bad CRC or for
+another station gets no reply.
 
 Usage: drive_standin.py --link /tmp/zv-drive --baud 19200 --station 1 --model 0x0101 [--set 110=1]
        [--log writes.txt]
@@ -42,10 +43,6 @@ def crc16(data):
 def with_crc(body):
     crc = crc16(body)
     return bytes(body) + bytes([crc & 0xFF, crc >> 8])
-
-
-def baud_constant(baud):
-    return getattr(termios, "B%d" % baud, None)
 
 
 class Drive:
@@ -95,7 +92,7 @@ class Drive:
         if fn == 0x7F:
             seg = frame[3]
             start = SCOPE_BASE + 64 * seg
-            data = b"".join(self.regs[(start + i) & 0xFFFF].to_bytes(2, "big") for i in range(64))
+            data = b"".join(self.regs[start + i].to_bytes(2, "big") for i in range(64))
             body = bytes([st, 0x7F, 0, seg, 0, 128, 0]) + data
             total = sum(body) & 0xFFFF
             return body + bytes([total & 0xFF, total >> 8])
@@ -126,7 +123,7 @@ def main():
     os.symlink(os.ttyname(slave), a.link)
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     print("ready", os.ttyname(slave), flush=True)
-    own = baud_constant(a.baud)
+    own = getattr(termios, "B%d" % a.baud, None)
     try:
         while True:
             select.select([master], [], [])
