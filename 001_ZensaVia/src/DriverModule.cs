@@ -801,7 +801,7 @@ namespace ZensaVia
             if (parsed.Count == 0)
                 return false;
 
-            // 按连续性分组（最多读125个寄存器）
+            // 按连续性分组（最多写123个寄存器）
             var groups = new List<(int StartAddr, int Count, List<dynamic> Items)>();
             var currentGroup = new List<dynamic> { parsed[0] };
             int groupStart = parsed[0].RegisterAddress;
@@ -813,8 +813,8 @@ namespace ZensaVia
                 int itemEnd = item.RegisterAddress + item.Len - 1;
                 int potentialGroupEnd = Math.Max(groupEnd, itemEnd);
 
-                // 是否连续或能合并（最多125个寄存器）
-                if (item.RegisterAddress <= groupEnd + 1 && (potentialGroupEnd - groupStart + 1) <= 125)
+                // 是否连续或能合并（最多123个寄存器）
+                if (item.RegisterAddress <= groupEnd + 1 && (potentialGroupEnd - groupStart + 1) <= 123)
                 {
                     currentGroup.Add(item);
                     groupEnd = potentialGroupEnd;

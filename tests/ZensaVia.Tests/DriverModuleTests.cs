@@ -177,6 +177,14 @@ namespace ZensaVia.Tests
                 Assert.Equal(100, reports.Last());
                 Dictionary<string, double> back = rig.Driver.ReadSelectedParameters(rig.Device, groups[0].Items.Concat(groups[2].Items).ToList());
                 Assert.Equal(new[] { -0.25, -3, -70000, 65535 }, new[] { back["P02.05"], back["P02.00"], back["P02.01"], back["P09.00"] });
+
+                // 125 contiguous registers (P10.00 … P11.24) go out as 123 + 2, the write limit.
+                var run = Enumerable.Range(0, 125).Select(i => new ParameterValue(Def($"P{10 + i / 100}.{i % 100:00}", "UINT16")) { CurrentValue = i + 1 }).ToList();
+                rig.Drive.ClearWrites();
+                reports.Clear();
+                Assert.True(rig.Driver.WriteParameters(rig.Device, run, new SyncProgress(reports)));
+                Assert.Equal(new[] { 50, 100 }, reports);
+                Assert.Equal(Enumerable.Range(0, 125).Select(i => $"{1000 + i}={i + 1}"), rig.Drive.Writes());
             }
         }
 
