@@ -6,7 +6,8 @@ the PortName the library opens (load stubs/ptyserial.so with LD_PRELOAD in the l
 It answers only for the --station numbers given and only while the line is set to its own --baud,
 which it reads from the pty's termios. It keeps a 65536-word register bank in memory:
 register 1 holds --model, --set ADDR=VALUE presets others (repeatable). Every register write is
-appended to --log as a line "ADDR=VALUE" before the reply goes out.
+appended to --log as a line "ADDR=VALUE" before the reply goes out. A write that touches a
+--readonly ADDR register (repeatable) is refused with exception code 02 and changes nothing.
 
 Functions: 0x03/0x04 read registers, 0x01/0x02 read bits (bit n of the bank = bit n%16 of
 register n//16), 0x06 write one register (echo), 0x10 write several, 0x05 write one coil (echo),
@@ -17,7 +18,7 @@ with code 01, a range past the end of the bank one with code 02. A frame with a 
 another station gets no reply.
 
 Usage: drive_standin.py --link /tmp/zv-drive --baud 19200 --station 1 --model 0x0101 [--set 110=1]
-       [--log writes.txt]
+       [--readonly 4106] [--log writes.txt]
 """
 import argparse
 import os
@@ -46,10 +47,11 @@ def with_crc(body):
 
 
 class Drive:
-    def __init__(self, stations, regs, log):
+    def __init__(self, stations, regs, log, readonly):
         self.stations = stations
         self.regs = regs
         self.log = log
+        self.readonly = readonly
 
     def store(self, addr, value):
         self.regs[addr] = value
@@ -69,6 +71,8 @@ class Drive:
         addr = (frame[2] << 8 | frame[3]) if len(frame) >= 8 else 0
         val = (frame[4] << 8 | frame[5]) if len(frame) >= 8 else 0
         if fn in (3, 4, 0x10) and addr + val > 65536:
+            return with_crc(bytes([st, fn | 0x80, 2]))
+        if fn in (6, 0x10) and self.readonly.intersection(range(addr, addr + (1 if fn == 6 else val))):
             return with_crc(bytes([st, fn | 0x80, 2]))
         if fn in (3, 4):
             data = b"".join(self.regs[addr + i].to_bytes(2, "big") for i in range(val))
@@ -106,6 +110,7 @@ def main():
     p.add_argument("--station", type=int, action="append")
     p.add_argument("--model", default="0x0101")
     p.add_argument("--set", action="append", default=[])
+    p.add_argument("--readonly", type=lambda v: int(v, 0), action="append", default=[])
     p.add_argument("--log")
     a = p.parse_args()
 
@@ -114,7 +119,7 @@ def main():
     for item in a.set:
         k, v = item.split("=")
         regs[int(k, 0)] = int(v, 0) & 0xFFFF
-    drive = Drive(set(a.station or [1]), regs, open(a.log, "a") if a.log else None)
+    drive = Drive(set(a.station or [1]), regs, open(a.log, "a") if a.log else None, set(a.readonly))
 
     master, slave = pty.openpty()
     tty.setraw(slave)

@@ -356,18 +356,22 @@ namespace ZensaVia
                     var probe = new ModbusRtuClient(channel, (byte)station);
                     ModbusResponse r = probe.ReadHoldingRegisters(ProbeRegister, 1);
 
-                    // 仅在该行尚无端口时（即 temporary == false）若报"端口错误"，临时开一次；
-                    // 若已开为临时端口仍报错，则转入扫描流程，不影响主端口；
+                    // 共用端口（即 temporary == false）若报"端口错误"，关闭后重新打开一次，
+                    // 并让该口上已连接的驱动器改用新端口；重开后仍报错，则转入扫描流程；
                     if (!temporary && !tryOpenTemporaryWhenNoPort && r.Status == CommStatus.PortError)
                     {
+                        SerialConfig shared = channel.Settings;
                         _serialPortManager.CloseChannel(serialConfig.PortName);
-                        channel = new SerialPortChannel(serialConfig);
-                        temporary = true;
+                        channel = _serialPortManager.GetChannel(shared);
+                        foreach (var device in _devices.Values.Where(d => string.Equals(d.PortName, serialConfig.PortName, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            _clients[MakeKey(device.PortName, device.StationNo)] = new ModbusRtuClient(channel, (byte)device.StationNo);
+                        }
                         tryOpenTemporaryWhenNoPort = true;
                         channel.ReadTimeout = ScanProbeTimeoutMs;
                         // Stepping back makes the loop's increment land on the same station, so no
                         // station is skipped after reopening.
-                        station--; // 重新探一次当前站，临时端口开好后再试
+                        station--; // 重新探一次当前站，端口重新打开后再试
                         continue;
                     }
 
@@ -421,7 +425,7 @@ namespace ZensaVia
             }
             finally
             {
-                // 端口错误开了临时端口就清理临时端口，正常不用管
+                // 扫描用的临时端口用完就清理，共用端口只恢复读超时
                 if (temporary)
                 {
                     channel.Dispose();

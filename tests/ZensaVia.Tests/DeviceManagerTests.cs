@@ -120,6 +120,26 @@ namespace ZensaVia.Tests
         }
 
         [Fact]
+        public void ScanOnAPortInUseReopensItForTheConnectedDrives()
+        {
+            using (var drive = new DriveStandIn(19200, "0x0101", new[] { 1, 2 }))
+            {
+                var manager = new DeviceManager();
+                DeviceContext device = manager.Connect(drive.Config(19200), 1, out string error);
+                // The line drops and comes back, so the open port reports a port error.
+                drive.Restart();
+                var found = new List<int>();
+                var actions = new List<string>();
+                manager.ScanDevices(drive.Config(19200), 1, 2, (s, c, b, n) => found.Add(s), null, actions.Add, CancellationToken.None);
+                Assert.Equal(new[] { 1, 2 }, found);
+                Assert.Contains(actions, a => a.EndsWith("端口已被设备占用，沿用它正在逐站探测…"));
+                Assert.Equal(CommStatus.Success, manager.ReadStatus(device, 1));
+                Assert.True(manager.Connect(drive.Config(19200), 2, out error).IsConnected);
+                manager.Dispose();
+            }
+        }
+
+        [Fact]
         public void DisconnectRemoveAndClearKeepTheListsRight()
         {
             using (var drive = new DriveStandIn(19200, "0x0101", new[] { 1, 2 }))

@@ -15,18 +15,32 @@ namespace ZensaVia.Tests
     /// </summary>
     internal sealed class DriveStandIn : IDisposable
     {
-        private readonly Process _process;
+        private readonly string _args;
+        private Process _process;
         private readonly string _log = Path.GetTempFileName();
 
         public string Port { get; } = Path.Combine(Path.GetTempPath(), "zv-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>A preset "ADDR=VALUE" goes to --set; one that starts with "--" is passed as it is.</summary>
         public DriveStandIn(int baud, string model = "0x0101", int[] stations = null, params string[] presets)
         {
-            string args = $"\"{Path.Combine(Root, "stubs", "drive_standin.py")}\" --link {Port} --baud {baud} --model {model} --log {_log}"
+            _args = $"\"{Path.Combine(Root, "stubs", "drive_standin.py")}\" --link {Port} --baud {baud} --model {model} --log {_log}"
                 + string.Concat((stations ?? new[] { 1 }).Select(s => " --station " + s))
-                + string.Concat(presets.Select(p => " --set " + p));
-            _process = Process.Start(new ProcessStartInfo("python3", args) { UseShellExecute = false, RedirectStandardOutput = true });
+                + string.Concat(presets.Select(p => (p.StartsWith("--") ? " " : " --set ") + p));
+            Start();
+        }
+
+        private void Start()
+        {
+            _process = Process.Start(new ProcessStartInfo("python3", _args) { UseShellExecute = false, RedirectStandardOutput = true });
             Assert.StartsWith("ready", _process.StandardOutput.ReadLine());
+        }
+
+        /// <summary>Kills the drive and starts it again on a new pty under the same Port, as a replugged line.</summary>
+        public void Restart()
+        {
+            Stop();
+            Start();
         }
 
         public static string Root
