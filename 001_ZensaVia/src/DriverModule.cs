@@ -189,10 +189,9 @@ namespace ZensaVia
             //init JOG速度 寄存器自增
             CommStatus r0 = _deviceManager.WriteMultipleRegisters(device, RequestPriority.High, speedadd, new ushort[] { (ushort)speed, (ushort)acc, (ushort)dcc });
 
-            // The jog command is written even when the speed write failed; the speed failure is
-            // reported first.
-            CommStatus r1 = _deviceManager.WriteSingleDeposit(device, RequestPriority.High, baseAddr, value, out string err1);
+            // The jog command is written only after the speed write succeeded.
             if (r0 != CommStatus.Success) { err = "速度参数写入失败"; return false; }
+            CommStatus r1 = _deviceManager.WriteSingleDeposit(device, RequestPriority.High, baseAddr, value, out string err1);
             if (r1 != CommStatus.Success) { err = err1; return false; }
 
             err = "";
@@ -278,18 +277,17 @@ namespace ZensaVia
             // Only state 1 sends the position-mode setup. Any state other than 1, 2 or 3 returns
             // true with nothing written.
             if (status[0] == 1){
-                // The results of these writes are ignored and err holds only the last message. The
-                // method still returns true.
-                _deviceManager.WriteSingleDeposit(device, RequestPriority.High,GetRegisterAddressWithOffset(axisNum, 0x1008),0x00, out err);     //位置模式
-                _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 0x1007),0x11, out err);     //使能 
-                _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 0x1011), 0x1, out err);     //soft reset
+                // The first failed write stops the setup; the method returns false with its message.
+                if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High,GetRegisterAddressWithOffset(axisNum, 0x1008),0x00, out err) != CommStatus.Success) return false;     //位置模式
+                if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 0x1007),0x11, out err) != CommStatus.Success) return false;     //使能 
+                if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 0x1011), 0x1, out err) != CommStatus.Success) return false;     //soft reset
 
-                _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4102), 0x1, out err);      //reset pos
-                _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4105), 0x00, out err);     //limit value en
-                _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4109), 0x00, out err);     //rad value en
+                if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4102), 0x1, out err) != CommStatus.Success) return false;      //reset pos
+                if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4105), 0x00, out err) != CommStatus.Success) return false;     //limit value en
+                if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4109), 0x00, out err) != CommStatus.Success) return false;     //rad value en
                 // Speed and acceleration time go to 4106 and 4107 in one request, the same pair
                 // StartLocate writes.
-                _deviceManager.WriteMultipleRegisters(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4106), new ushort[] { (ushort)speed, (ushort)acctime, });  //ru sudu/jiasu
+                if (_deviceManager.WriteMultipleRegisters(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4106), new ushort[] { (ushort)speed, (ushort)acctime, }) != CommStatus.Success) { err = "速度参数写入失败"; return false; }  //ru sudu/jiasu
                 return true;
             }
             else if (status[0] == 3){ err = "请查看伺服状态!";return false;}
@@ -330,7 +328,7 @@ namespace ZensaVia
                 return false;
             }
             //set speed and acc
-            _deviceManager.WriteMultipleRegisters(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4106), new ushort[] { (ushort)speed,(ushort)acc});
+            if (_deviceManager.WriteMultipleRegisters(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4106), new ushort[] { (ushort)speed,(ushort)acc}) != CommStatus.Success) { err = "速度参数写入失败"; return false; }
             //set mude
             if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4108), value, out string err1) != CommStatus.Success)
             {
@@ -387,8 +385,8 @@ namespace ZensaVia
             if (!device.IsConnected) { err = "设备未连接"; return false; }
 
             // 前置检查
-            _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4109), 0x01, out string err0);  // P15.007=1
-            _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4105), 0x01, out string err01); // 软复位
+            if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4109), 0x01, out string err0) != CommStatus.Success) { err = err0; return false; }  // P15.007=1
+            if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4105), 0x01, out string err01) != CommStatus.Success) { err = err01; return false; } // 软复位
 
             // 方向检查
             if (direction == 0) // 正转拖动
@@ -404,15 +402,15 @@ namespace ZensaVia
             }
 
             // 初始化
-            _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4111), 0x0000, out string err1);   // P15.017=0
-            _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4112), waitTime, out string err2);  // P15.018=等待时间
-            _deviceManager.WriteMultipleRegisters(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4114),
-                new ushort[] { (ushort)(distance & 0xFFFF), (ushort)(distance >> 16), (ushort)runSpeed, (ushort)acc }); // P15.020/P15.021/P15.022/P15.023
-            _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4110), runMode, out string err3);   // P15.106=运行模式
+            if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4111), 0x0000, out string err1) != CommStatus.Success) { err = err1; return false; }   // P15.017=0
+            if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4112), waitTime, out string err2) != CommStatus.Success) { err = err2; return false; }  // P15.018=等待时间
+            if (_deviceManager.WriteMultipleRegisters(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4114),
+                new ushort[] { (ushort)(distance & 0xFFFF), (ushort)(distance >> 16), (ushort)runSpeed, (ushort)acc }) != CommStatus.Success) { err = "多寄存器写入失败"; return false; } // P15.020/P15.021/P15.022/P15.023
+            if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4110), runMode, out string err3) != CommStatus.Success) { err = err3; return false; }   // P15.106=运行模式
 
             // 启动（正转拖动 0x22，反转拖动 0x33）
             int startBit = direction == 0 ? 0x22 : 0x33;
-            _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4111), startBit, out string err4);    // P15.017=启动
+            if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4111), startBit, out string err4) != CommStatus.Success) { err = err4; return false; }    // P15.017=启动
 
             err = "";
             return true;
@@ -440,9 +438,9 @@ namespace ZensaVia
                     (ushort)acc,
                     (ushort)waitTime
                 };
-            // speed, acc and waitTime go to three consecutive registers from 0x2C2. The result is
-            // ignored; only the 1211 write decides the return.
-            _deviceManager.WriteMultipleRegisters(device,RequestPriority.High,GetRegisterAddressWithOffset(axisNum, 0x2C2),registervalue);
+            // speed, acc and waitTime go to three consecutive registers from 0x2C2; if that write
+            // fails, 1211 is not written and the enable is refused.
+            if (_deviceManager.WriteMultipleRegisters(device,RequestPriority.High,GetRegisterAddressWithOffset(axisNum, 0x2C2),registervalue) != CommStatus.Success) { err = "速度参数写入失败"; return false; }
             CommStatus r1 = _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 1211), 0x11, out err);
             if (r1 != CommStatus.Success) return false;
             return r1 == CommStatus.Success;
@@ -834,6 +832,7 @@ namespace ZensaVia
 
             int totalSteps = groups.Count;
             int currentStep = 0;
+            bool allWritten = true;
 
             // 对每一组执行一次批量写入
             foreach (var (startAddr, totalCount, items) in groups)
@@ -847,8 +846,9 @@ namespace ZensaVia
                     WriteValue(allValues, item.RegisterAddress - startAddr, item.Param.Def.DataType, item.DeviceValue);
                 }
 
-                // 一次写入整组数据
-                _deviceManager.WriteMultipleRegisters(device, RequestPriority.High, startAddr, allValues);
+                // 一次写入整组数据；失败的组不中断其余组，但结果返回 false
+                if (_deviceManager.WriteMultipleRegisters(device, RequestPriority.High, startAddr, allValues) != CommStatus.Success)
+                    allWritten = false;
 
                 currentStep++;
                 if (progress != null)
@@ -857,7 +857,7 @@ namespace ZensaVia
                 }
             }
 
-            return true;
+            return allWritten;
         }
 
         /// <summary>

@@ -142,6 +142,27 @@ namespace ZensaVia.Tests
             }
         }
 
+        [Fact]
+        public void CommandsStopAtARefusedWriteAndReportFailure()
+        {
+            using (var rig = new Rig("0x0101", "110=1", "--readonly 4106", "--readonly 4109", "--readonly 700", "--readonly 706", "--readonly 1000"))
+            {
+                Assert.False(rig.Driver.EnableLocate(rig.Device, 1, 500, 40, out string err));
+                Assert.NotEmpty(err);
+                Assert.False(rig.Driver.StartLocate(rig.Device, 1, 0x11, 600, 30, out err));
+                Assert.Equal("速度参数写入失败", err);
+                Assert.False(rig.Driver.RunPosition(rig.Device, 1, 70000, 0, -100000, 100000, 10, 300, 20, 1, 0, out err));
+                Assert.NotEmpty(err);
+                Assert.False(rig.Driver.EnableInertia(rig.Device, 1, 800, 100, 20, out err));
+                Assert.Equal("速度参数写入失败", err);
+                Assert.False(rig.Driver.StartJog(rig.Device, 1, 700, 0x22, 300, 50, 60, out err));
+                Assert.Equal("速度参数写入失败", err);
+                Assert.False(rig.Driver.WriteParameter(rig.Device, new ParameterValue(Def("P10.00", "UINT16")) { CurrentValue = 1 }));
+                // Nothing after the refused write goes out: no move, jog or enable is commanded.
+                Assert.Equal(new[] { "4104=0", "4103=17", "4113=1", "4102=1", "4105=0" }, rig.Drive.Writes());
+            }
+        }
+
         private static ParameterDef Def(string address, string type)
         {
             return new ParameterDef { RegisterAddress = address, DataType = type, MinValue = -1e9, MaxValue = 1e9 };
