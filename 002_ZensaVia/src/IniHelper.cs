@@ -20,7 +20,7 @@ namespace ZensaVia
         #region win32 api
 
         [DllImport("kernel32")]
-        private static extern long WritePrivateProfileString(string Section,
+        private static extern int WritePrivateProfileString(string Section,
         string key, string value, string path);
 
         [DllImport("kernel32")]

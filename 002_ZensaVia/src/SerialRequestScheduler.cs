@@ -19,6 +19,7 @@ namespace ZensaVia
         private readonly ConcurrentQueue<IWorkItem>[] _queues;
         private readonly SemaphoreSlim _signal;
         private readonly Thread _worker;
+        private readonly object _gate = new object();
         private volatile bool _running;
 
         public SerialRequestScheduler(string portName)
@@ -41,12 +42,17 @@ namespace ZensaVia
             {
                 throw new ArgumentNullException("operation");
             }
-            if (!_running)
-            {
-                return Disposed();
-            }
             WorkItem item = new WorkItem(operation);
-            _queues[(int)priority].Enqueue(item);
+            // The check and the enqueue hold the same lock as Dispose, so an item is either
+            // refused or queued before the final drain.
+            lock (_gate)
+            {
+                if (!_running)
+                {
+                    return Disposed();
+                }
+                _queues[(int)priority].Enqueue(item);
+            }
             // Each enqueue releases the semaphore once, so every signal matches at most one
             // dequeue.
             _signal.Release();
@@ -61,13 +67,16 @@ namespace ZensaVia
             {
                 throw new ArgumentNullException("operation");
             }
-            if (!_running)
-            {
-                // After disposal the generic overload returns null rather than a failed response.
-                return default(T);
-            }
             GenericWorkItem<T> item = new GenericWorkItem<T>(operation);
-            _queues[(int)priority].Enqueue(item);
+            lock (_gate)
+            {
+                if (!_running)
+                {
+                    // After disposal the generic overload returns null rather than a failed response.
+                    return default(T);
+                }
+                _queues[(int)priority].Enqueue(item);
+            }
             _signal.Release();
             item.Done.Wait();
             return item.Result;
@@ -124,11 +133,14 @@ namespace ZensaVia
 
         public void Dispose()
         {
-            if (!_running)
+            lock (_gate)
             {
-                return;
+                if (!_running)
+                {
+                    return;
+                }
+                _running = false;
             }
-            _running = false;
             _signal.Release();
             // Items still queued after the worker stops are completed with a disposed result so no
             // caller waits forever; generic items are left with a null result.
