@@ -404,8 +404,8 @@ namespace ZensaVia
             // 初始化
             if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4111), 0x0000, out string err1) != CommStatus.Success) { err = err1; return false; }   // P15.017=0
             if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4112), waitTime, out string err2) != CommStatus.Success) { err = err2; return false; }  // P15.018=等待时间
-            if (_deviceManager.WriteMultipleRegisters(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4114),
-                new ushort[] { (ushort)(distance & 0xFFFF), (ushort)(distance >> 16), (ushort)runSpeed, (ushort)acc }) != CommStatus.Success) { err = "多寄存器写入失败"; return false; } // P15.020/P15.021/P15.022/P15.023
+            if (WriteMultipleRegisters(device, RequestPriority.High, axisNum, 4114,
+                new ushort[] { (ushort)(distance & 0xFFFF), (ushort)(distance >> 16), (ushort)runSpeed, (ushort)acc }, out err) != CommStatus.Success) return false; // P15.020/P15.021/P15.022/P15.023
             if (_deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 4110), runMode, out string err3) != CommStatus.Success) { err = err3; return false; }   // P15.106=运行模式
 
             // 启动（正转拖动 0x22，反转拖动 0x33）
