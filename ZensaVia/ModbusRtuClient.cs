@@ -50,7 +50,7 @@ namespace ZensaVia
         {
             return Guard(delegate
             {
-                return ReadRegistersCore(3, startAddress, count);
+                return ReadRegistersCore((byte)FunctionCode.ReadHoldingRegisters, startAddress, count);
             });
         }
 
@@ -58,7 +58,7 @@ namespace ZensaVia
         {
             return Guard(delegate
             {
-                return ReadRegistersCore(4, startAddress, count);
+                return ReadRegistersCore((byte)FunctionCode.ReadInputRegisters, startAddress, count);
             });
         }
 
@@ -66,7 +66,7 @@ namespace ZensaVia
         {
             return Guard(delegate
             {
-                return ReadBitsCore(1, startAddress, count);
+                return ReadBitsCore((byte)FunctionCode.ReadCoils, startAddress, count);
             });
         }
 
@@ -74,7 +74,7 @@ namespace ZensaVia
         {
             return Guard(delegate
             {
-                return ReadBitsCore(2, startAddress, count);
+                return ReadBitsCore((byte)FunctionCode.ReadDiscreteInputs, startAddress, count);
             });
         }
 
@@ -85,7 +85,7 @@ namespace ZensaVia
                 byte[] payload = new byte[4];
                 WriteUInt16(payload, 0, address);
                 WriteUInt16(payload, 2, value);
-                byte[] request = BuildFrame(6, payload);
+                byte[] request = BuildFrame((byte)FunctionCode.WriteSingleRegister, payload);
                 // An 0x06 reply is an exact 8-byte echo of the request.
                 byte[] response = ExecuteFixedLength(request, 8);
                 ValidateWriteEcho(request, response);
@@ -120,7 +120,7 @@ namespace ZensaVia
                 }
 
                 byte[] request =
-                    BuildFrame(16, payload);
+                    BuildFrame((byte)FunctionCode.WriteMultipleRegisters, payload);
 
                 // An 0x10 reply is always 8 bytes: station, function, address, count and CRC.
                 byte[] response =
@@ -143,7 +143,7 @@ namespace ZensaVia
                 WriteUInt16(payload, 0, address);
                 // Modbus encodes coil ON as 0xFF00 and OFF as 0x0000.
                 WriteUInt16(payload, 2, value ? (ushort)0xFF00 : (ushort)0);
-                byte[] request = BuildFrame(5, payload);
+                byte[] request = BuildFrame((byte)FunctionCode.WriteSingleCoil, payload);
                 byte[] response = ExecuteFixedLength(request, 8);
                 ValidateWriteEcho(request, response);
                 return Success();
@@ -317,7 +317,7 @@ namespace ZensaVia
                 // own timeout is used.
                 return _channel.ReadTimeout;
             }
-            int transferMs = (int)Math.Ceiling((double)((ScopeRequestLength + ScopeResponseLength) * SerialBitsPerByte) / (double)baudRate * (double)1000 + (double)50);
+            int transferMs = (int)Math.Ceiling((double)((ScopeRequestLength + ScopeResponseLength) * SerialBitsPerByte) / baudRate * 1000 + 50);
             int configuredTimeout = _channel.ReadTimeout > 0 ? _channel.ReadTimeout : 0;
             return Math.Max(Math.Max(ScopeMinReadTimeoutMs, configuredTimeout), transferMs * 5);
         }
@@ -399,12 +399,12 @@ namespace ZensaVia
         }
 
         /// <summary>
-        /// Function bit 0x80, the same value as ScopeDataLength, marks an exception reply; the
-        /// remaining code and CRC are read here so the whole 5-byte frame is checked.
+        /// Function bit 0x80 marks an exception reply; the remaining code and CRC are read here so
+        /// the whole 5-byte frame is checked.
         /// </summary>
         private void ThrowIfExceptionFrame(byte station, byte function)
         {
-            if ((function & ScopeDataLength) == 0)
+            if ((function & 0x80) == 0)
             {
                 return;
             }
@@ -444,7 +444,7 @@ namespace ZensaVia
             {
                 throw new ModbusProtocolException("Modbus返回站号不符合预期。");
             }
-            if ((response[1] & ScopeDataLength) != 0)
+            if ((response[1] & 0x80) != 0)
             {
                 throw new ModbusExceptionResponse(response.Length > 2 ? response[2] : (byte)0);
             }

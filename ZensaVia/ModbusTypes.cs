@@ -12,7 +12,7 @@ namespace ZensaVia
     }
 
     /// <summary>
-    /// Standard Modbus function codes; the client passes these codes as numeric literals.
+    /// Standard Modbus function codes.
     /// </summary>
     internal enum FunctionCode : byte
     {
