@@ -349,7 +349,7 @@ namespace ZensaVia
             try
             {
                 channel.ReadTimeout = ScanProbeTimeoutMs;
-                bool tryOpenTemporaryWhenNoPort = false;
+                bool reopened = false;
                 for (int station = startStation; station <= endStation; station++)
                 {
                     if (token.IsCancellationRequested) break;
@@ -358,7 +358,7 @@ namespace ZensaVia
 
                     // 共用端口（即 temporary == false）若报"端口错误"，关闭后重新打开一次，
                     // 并让该口上已连接的驱动器改用新端口；重开后仍报错，则转入扫描流程；
-                    if (!temporary && !tryOpenTemporaryWhenNoPort && r.Status == CommStatus.PortError)
+                    if (!temporary && !reopened && r.Status == CommStatus.PortError)
                     {
                         SerialConfig shared = channel.Settings;
                         _serialPortManager.CloseChannel(serialConfig.PortName);
@@ -367,7 +367,7 @@ namespace ZensaVia
                         {
                             _clients[MakeKey(device.PortName, device.StationNo)] = new ModbusRtuClient(channel, (byte)device.StationNo);
                         }
-                        tryOpenTemporaryWhenNoPort = true;
+                        reopened = true;
                         channel.ReadTimeout = ScanProbeTimeoutMs;
                         // Stepping back makes the loop's increment land on the same station, so no
                         // station is skipped after reopening.
@@ -437,9 +437,9 @@ namespace ZensaVia
             }
         }
 
-        public CommStatus ReadStatus(DeviceContext device,int Address)
+        public CommStatus ReadStatus(DeviceContext device,int address)
         {
-            return Execute(device, RequestPriority.Low, client => client.ReadHoldingRegisters((ushort)Address, (ushort)1)).Status;
+            return Execute(device, RequestPriority.Low, client => client.ReadHoldingRegisters((ushort)address, 1)).Status;
         }
 
 
