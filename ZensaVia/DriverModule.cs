@@ -441,9 +441,7 @@ namespace ZensaVia
             // speed, acc and waitTime go to three consecutive registers from 0x2C2; if that write
             // fails, 1211 is not written and the enable is refused.
             if (_deviceManager.WriteMultipleRegisters(device,RequestPriority.High,GetRegisterAddressWithOffset(axisNum, 0x2C2),registervalue) != CommStatus.Success) { err = "速度参数写入失败"; return false; }
-            CommStatus r1 = _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 1211), 0x11, out err);
-            if (r1 != CommStatus.Success) return false;
-            return r1 == CommStatus.Success;
+            return _deviceManager.WriteSingleDeposit(device, RequestPriority.High, GetRegisterAddressWithOffset(axisNum, 1211), 0x11, out err) == CommStatus.Success;
         }
         /// <summary>
         /// 惯量辨识解除使能（切换 至 速度模式）
@@ -671,7 +669,7 @@ namespace ZensaVia
                 case "INT32":
                     // Signed 32-bit: words 0x0001 and 0x0002 give 0x00020001 = 131073, and a high
                     // word of 0xFFFF gives a negative value.
-                    return ((int)raw[offset + 1] << 16) | (int)raw[offset];
+                    return (raw[offset + 1] << 16) | raw[offset];
                 case "UDINT":
                 case "UINT32":
                 case "DWORD":
@@ -788,7 +786,7 @@ namespace ZensaVia
                 .Select(p => new
                 {
                     Param = p,
-                    DeviceValue = p.CurrentValue,  // 预先获取值
+                    CurrentValue = p.CurrentValue,  // 预先获取值
                     RegisterAddress = ParseAddr(p.Def.RegisterAddress),
                     Len = GetRegLen(p.Def.DataType)
                 })
@@ -843,7 +841,7 @@ namespace ZensaVia
                 // 填充每个参数的值
                 foreach (var item in items)
                 {
-                    WriteValue(allValues, item.RegisterAddress - startAddr, item.Param.Def.DataType, item.DeviceValue);
+                    WriteValue(allValues, item.RegisterAddress - startAddr, item.Param.Def.DataType, item.CurrentValue);
                 }
 
                 // 一次写入整组数据；失败的组不中断其余组，但结果返回 false
