@@ -83,11 +83,11 @@ namespace ZensaVia
                 // Lookup.
                 if (item == null)
                     return null;
-                if (!TryPareseRegiser(item.Register, out ushort register))
+                if (!TryParseRegister(item.Register, out ushort register))
                     return null;
-                if (!TryPareseDateType(item.DataType, out ConditionDateType dataType))
+                if (!TryParseDataType(item.DataType, out ConditionDateType dataType))
                     return null;
-                if (!TryPareseCompareType(item.CompareType, out ConditionCompare compareType))
+                if (!TryParseCompareType(item.CompareType, out ConditionCompare compareType))
                     return null;
                 if (!long.TryParse((item.CompareValue ?? string.Empty).Trim(), NumberStyles.Integer,
                         CultureInfo.InvariantCulture, out long compareValue))
@@ -105,7 +105,7 @@ namespace ZensaVia
             return conditions;
         }
 
-        private static bool TryPareseRegiser(string text, out ushort register)
+        private static bool TryParseRegister(string text, out ushort register)
         {
             register = 0;
             if (string.IsNullOrWhiteSpace(text))
@@ -142,7 +142,7 @@ namespace ZensaVia
             return true;
         }
 
-        private static bool TryPareseDateType(string text, out ConditionDateType dateType)
+        private static bool TryParseDataType(string text, out ConditionDateType dateType)
         {
             dateType = ConditionDateType.Int16;
             if (string.IsNullOrWhiteSpace(text))
@@ -171,7 +171,7 @@ namespace ZensaVia
             }
         }
 
-        private static bool TryPareseCompareType(string text, out ConditionCompare compareType)
+        private static bool TryParseCompareType(string text, out ConditionCompare compareType)
         {
             compareType = ConditionCompare.Equal;
             if (string.IsNullOrWhiteSpace(text))
