@@ -1,5 +1,3 @@
-using System.Text;
-
 using System.Runtime.InteropServices;
 using System.Text;
 
