@@ -24,7 +24,7 @@ namespace ZensaVia
             this.lblDownloadProgressPercent = new System.Windows.Forms.Label();
             this.lblDownloadStatus = new System.Windows.Forms.Label();
             this.lblVersionRange = new System.Windows.Forms.Label();
-            this.label1 = new System.Windows.Forms.Label();
+            this.lblChangelogTitle = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // 
             // lblAutoRestartHint
@@ -111,22 +111,22 @@ namespace ZensaVia
             this.lblVersionRange.TabIndex = 7;
             this.lblVersionRange.Text = "V1.2.3.0-V1.2.5.0";
             // 
-            // label1
+            // lblChangelogTitle
             // 
-            this.label1.AutoSize = true;
-            this.label1.Font = new System.Drawing.Font("微软雅黑", 10.8F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
-            this.label1.Location = new System.Drawing.Point(13, 96);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(107, 26);
-            this.label1.TabIndex = 8;
-            this.label1.Text = "更新内容：";
+            this.lblChangelogTitle.AutoSize = true;
+            this.lblChangelogTitle.Font = new System.Drawing.Font("微软雅黑", 10.8F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(134)));
+            this.lblChangelogTitle.Location = new System.Drawing.Point(13, 96);
+            this.lblChangelogTitle.Name = "lblChangelogTitle";
+            this.lblChangelogTitle.Size = new System.Drawing.Size(107, 26);
+            this.lblChangelogTitle.TabIndex = 8;
+            this.lblChangelogTitle.Text = "更新内容：";
             // 
             // FrmUpdate
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(8F, 15F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(558, 429);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.lblChangelogTitle);
             this.Controls.Add(this.lblVersionRange);
             this.Controls.Add(this.lblDownloadStatus);
             this.Controls.Add(this.lblDownloadProgressPercent);
@@ -157,6 +157,6 @@ namespace ZensaVia
         private System.Windows.Forms.Label lblDownloadProgressPercent;
         private System.Windows.Forms.Label lblDownloadStatus;
         private System.Windows.Forms.Label lblVersionRange;
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label lblChangelogTitle;
     }
 }

@@ -21,7 +21,7 @@ namespace ZensaVia
         private int _mainProcessId;
         private Version _currentVersion;
         private Thread _updateThread;
-        private System.Threading.CancellationTokenSource _updateCancellation;
+        private CancellationTokenSource _updateCancellation;
         private volatile bool _isUpdating;
         private volatile bool _canCancelUpdate;
         private bool _allowClose;
@@ -604,7 +604,7 @@ namespace ZensaVia
 
         private void DisposeUpdateCancellation()
         {
-            System.Threading.CancellationTokenSource source = _updateCancellation;
+            CancellationTokenSource source = _updateCancellation;
             _updateCancellation = null;
 
             if (source != null)
@@ -616,7 +616,7 @@ namespace ZensaVia
         private void btnUpdateNow_Click(object sender, EventArgs e)
         {
             DisposeUpdateCancellation();
-            _updateCancellation = new System.Threading.CancellationTokenSource();
+            _updateCancellation = new CancellationTokenSource();
             _isUpdating = true;
             _canCancelUpdate = true;
             _allowClose = false;

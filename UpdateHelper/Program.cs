@@ -10,7 +10,7 @@ namespace ZensaVia
         {
             if (args.Length >= 6 && args[0] == "--apply")
             {
-                ZensaVia.FrmUpdate.ApplyUpdateFromArgs(args[1], args[2], args[3], args[4], args[5]);
+                FrmUpdate.ApplyUpdateFromArgs(args[1], args[2], args[3], args[4], args[5]);
                 return;
             }
 
